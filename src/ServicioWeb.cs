@@ -24,8 +24,8 @@ namespace ServicioWeb
         public HttpContext context;
         private delegate int ComandoDelegate(String cmd, String dirtmp, String sessionIn);
         private delegate int ComandoWebDelegate(String cmd, String postedParams, String dirtmp, String sessionInp, String headers, bool returnHeaders);
-        private delegate int InfoDelegate(String class_path, String application, String body_params);
-        private delegate int SolveDelegate(String sesionIn, String head_params, String body_params, String dirtmp, String class_path, String comando);
+        private delegate IntPtr InfoDelegate(String class_path, String application, String body_params);
+        private delegate IntPtr SolveDelegate(String sesionIn, String head_params, String body_params, String dirtmp, String class_path, String comando);
         [System.Runtime.InteropServices.DllImport("Kernel32.dll")]
         public static extern IntPtr LoadLibrary(string path);
         [System.Runtime.InteropServices.DllImport("Kernel32.dll")]
@@ -61,7 +61,7 @@ namespace ServicioWeb
         /// <summary>
         /// The contructor.
         /// </summary>
-        private ServicioWeb() {
+        public ServicioWeb() {
             context = HttpContext.Current;
             this.hmodule = IntPtr.Zero;
             this.ptrComando = IntPtr.Zero;
@@ -77,6 +77,14 @@ namespace ServicioWeb
             CustomBinding binding = new CustomBinding(new WebHttpBinding());
             binding.Elements.Find<WebMessageEncodingBindingElement>().ContentTypeMapper = new RawMapper();
             return binding;
+        }
+
+        public static void Main(String[] args) {
+            WebServiceHost host = new WebServiceHost(typeof(ServicioWeb), new Uri(args.Length > 0 ? args[0] : "http://localhost:8080/"));
+            host.AddServiceEndpoint(typeof(IServicioWeb), GetBinding(), "");
+            host.Open();
+            Console.WriteLine(host.BaseAddresses[0]);
+            Thread.Sleep(Timeout.Infinite);
         }
 
         /// <summary>
@@ -200,7 +208,7 @@ namespace ServicioWeb
 
             this.dllBasePath = System.IO.Path.GetDirectoryName(assemblyLocation);
 
-            var dirParent = this.dllBasePath.Substring(0, this.dllBasePath.LastIndexOf('\\'));
+            var dirParent = this.dllBasePath.Substring(0, this.dllBasePath.LastIndexOf(Path.DirectorySeparatorChar));
             dirTmp = dirParent + "\\" + "Temporal";
             Directory.CreateDirectory(dirTmp);
 
@@ -228,7 +236,7 @@ namespace ServicioWeb
                 var assemblyLocation = Uri.UnescapeDataString(uriBuilder.Path);
 
                 var dirLocation = Path.GetDirectoryName(assemblyLocation);
-                var dirParent = dirLocation.Substring(0, dirLocation.LastIndexOf('\\'));
+                var dirParent = dirLocation.Substring(0, dirLocation.LastIndexOf(Path.DirectorySeparatorChar));
 
                 dirTmp = dirParent;
                 dirLog = dllBasePath + "\\logs";
@@ -538,7 +546,7 @@ namespace ServicioWeb
 
         public Stream GetComando(String cmd)
         {
-            string Param = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters.ToString();
+            string Param = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.Query.TrimStart('?');
             string origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString;
 
             if (cmd == "pspago")
