@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 
 namespace ServicioWeb
@@ -72,9 +73,9 @@ namespace ServicioWeb
         void Options();
     }
 
-    public class RawMapper : System.ServiceModel.Channels.WebContentTypeMapper {
-        public override System.ServiceModel.Channels.WebContentFormat GetMessageFormatForContentType(String contentType) {
-            return System.ServiceModel.Channels.WebContentFormat.Raw;
+    public class RawMapper : WebContentTypeMapper {
+        public override WebContentFormat GetMessageFormatForContentType(String contentType) {
+            return WebContentFormat.Raw;
         }
     }
 }
