@@ -21,6 +21,8 @@ namespace ServicioWeb
     public class ServicioWeb : IServicioWeb {
         private const String Redireccion = "redirect:";
         private const String NotFound = "#404#";
+        private static readonly String[] Ejecutables = { ".php", ".phtml", ".js", ".asp", ".asa", ".aspx", ".ascx", ".ashx", ".asmx", ".asax", ".axd", ".svc",
+            ".cshtml", ".vbhtml", ".config", ".cer", ".shtml", ".stm", ".exe", ".dll", ".bat", ".cmd", ".cgi", ".pl" };
         public HttpContext context;
         private delegate int ComandoDelegate(String cmd, String dirtmp, String sessionIn);
         private delegate int ComandoWebDelegate(String cmd, String postedParams, String dirtmp, String sessionInp, String headers, bool returnHeaders);
@@ -152,7 +154,7 @@ namespace ServicioWeb
         public String RETAXml(int valor, String mensaje = null) {
             XmlDocument doc = new XmlDocument();
             XmlDeclaration xmlDeclaration = doc.CreateXmlDeclaration("1.0", "utf-8", null);
-            XmlElement root = doc.CreateElement("namespace:PSParámetros", "xmlns:namespace=http://schemas.example/PSParámetros/2011/v1.0/PSParámetros");
+            XmlElement root = doc.CreateElement("namespace:PSParámetros", "http://schemas.example/PSParámetros/2011/v1.0/PSParámetros");
             doc.AppendChild(root);
             XmlElement rets = doc.CreateElement("RETS");
             doc.InsertBefore(xmlDeclaration, doc.DocumentElement);
@@ -190,6 +192,8 @@ namespace ServicioWeb
 
             String nomLibreria = this.dllBasePath + "/" + cppDLL;
 
+            if (this.hmodule != IntPtr.Zero)
+                ServicioWeb.FreeLibrary(this.hmodule);
             this.hmodule = ServicioWeb.LoadLibrary(nomLibreria);
             this.ptrComando = ServicioWeb.GetProcAddress(this.hmodule, "Comando");
             this.ptrComandoWeb = ServicioWeb.GetProcAddress(this.hmodule, "ComandoWeb");
@@ -238,7 +242,7 @@ namespace ServicioWeb
                 var dirLocation = Path.GetDirectoryName(assemblyLocation);
                 var dirParent = dirLocation.Substring(0, dirLocation.LastIndexOf(Path.DirectorySeparatorChar));
 
-                dirTmp = dirParent;
+                dirTmp = dirParent + "\\" + "Temporal";
                 dirLog = dllBasePath + "\\logs";
                 if (!File.Exists(dirLog))
                     Directory.CreateDirectory(dirLog);
@@ -405,13 +409,12 @@ namespace ServicioWeb
                 {
                     if (host.CompareTo("*") == 0)
                     {
-                        WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
+                        WebOperationContext.Current.OutgoingResponse.Headers.Set("Access-Control-Allow-Origin", "*");
                         WebOperationContext.Current.OutgoingResponse.ContentType = "text/html; charset=UTF-8";
                     }
                     else
                     {
                         WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", host);
-                        WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Credentials", "true");
                         WebOperationContext.Current.OutgoingResponse.ContentType = "text/html; charset=UTF-8";
                     }
                 }
@@ -464,6 +467,7 @@ namespace ServicioWeb
             RqPrms.comando = "soap";
             RqPrms.dirtmp = this.dirTmp;
             RqPrms.class_path = this.dllBasePath;
+            RqPrms.origin_url = "*";
 
             string sessionOut;
             return PSWebService(RqPrms, out sessionOut);
@@ -558,7 +562,7 @@ namespace ServicioWeb
                 WebOperationContext.Current.OutgoingResponse.ContentType = "text/html; charset=UTF-8";
                 WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
                 string sessionOut;
-                string text_final = SigridWebdll(origin_url, cmd, Param, "", out sessionOut);
+                string text_final = SigridWebdll("*", cmd, Param, "", out sessionOut);
                 return StreamFromString(text_final);
             }
         }
@@ -654,7 +658,7 @@ namespace ServicioWeb
                 string sesion_w = "";
                 string command = "xjs";
                 string sessionOut;
-                string valores = SigridWebdll(origin_url, command, body, sesion_w, out sessionOut);
+                string valores = SigridWebdll("*", command, body, sesion_w, out sessionOut);
 
                 return StreamFromString(valores);
             }
@@ -708,7 +712,7 @@ namespace ServicioWeb
                 }
                 string command = "json";
                 string sessionOut;
-                string text_final = SigridWebdll(origin_url, command, body, sesion_w, headers, true, out sessionOut);
+                string text_final = SigridWebdll("*", command, body, sesion_w, headers, true, out sessionOut);
                 if (!String.IsNullOrEmpty(sessionOut) && sessionOut.StartsWith(NotFound))
                 {
                     WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
@@ -758,7 +762,7 @@ namespace ServicioWeb
 
                 string command = "pspago";
                 string sessionOut;
-                string text_final = SigridWebdll(origin_url, command, body, this.SessionToString(), out sessionOut);
+                string text_final = SigridWebdll("*", command, body, this.SessionToString(), out sessionOut);
                 if (!string.IsNullOrEmpty(sessionOut))
                 {
                     if (sessionOut.StartsWith(Redireccion))
@@ -952,7 +956,7 @@ namespace ServicioWeb
             {
                 StringBuilder message = new StringBuilder();
                 message.Append("APP -: " + e.Message);
-                return "{Error\":\"" + message.ToString() + "\"}";
+                return "{\"Error\":\"" + message.ToString() + "\"}";
             }
         }
 
@@ -998,7 +1002,7 @@ namespace ServicioWeb
             {
                 StringBuilder message = new StringBuilder();
                 message.Append("APP -: " + e.Message);
-                return "{Error\":\"" + message.ToString() + "\"}";
+                return "{\"Error\":\"" + message.ToString() + "\"}";
             }
         }
 
@@ -1050,7 +1054,7 @@ namespace ServicioWeb
 
                 string command = "submit_login";
                 string sessionOut;
-                string text_final = SigridWebdll(origin_url, command, body, this.SessionToString(), out sessionOut);
+                string text_final = SigridWebdll("*", command, body, this.SessionToString(), out sessionOut);
                 if (!string.IsNullOrEmpty(sessionOut))
                 {
                     if (sessionOut.StartsWith(Redireccion))
@@ -1114,7 +1118,7 @@ namespace ServicioWeb
                     string origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString;
                     string command = "uploadfichero";
                     string sessionOut;
-                    resultado = SigridWebdll(origin_url, command, argum, this.SessionToString(), out sessionOut);
+                    resultado = SigridWebdll("*", command, argum, this.SessionToString(), out sessionOut);
                     for (int i = 0; i < parser.Files.Count; i++)
                     {
                         System.IO.File.Delete(Path.Combine(path, Path.GetFileName(parser.Files[i].FileName)));
@@ -1184,7 +1188,7 @@ namespace ServicioWeb
                     WebOperationContext.Current.OutgoingResponse.ContentType = "text/html; charset=UTF-8";
 
                     //Detecting Referer.
-                    var refer = WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString();
+                    var refer = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString() : "";
                     var headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
                     string sesion_w = this.SessionToString();
                     if (origin_url.IndexOf("?") > 0)
@@ -1193,7 +1197,7 @@ namespace ServicioWeb
                     }
                     string command = "uploadfile";
                     string sessionOut;
-                    resultado = SigridWebdll(origin_url, command, argum, sesion_w, headers, true, out sessionOut);
+                    resultado = SigridWebdll("*", command, argum, sesion_w, headers, true, out sessionOut);
                     for (int i = 0; i < parser.Files.Count; i++)
                     {
                         System.IO.File.Delete(Path.Combine(path, Path.GetFileName(parser.Files[i].FileName)));
@@ -1266,7 +1270,7 @@ namespace ServicioWeb
                     String argum = "{\"Request\":{ \"Parameters\":{\"command\":\"uploadfile\",\"archivo\":" + archs + "," + parser.Params + "}}}";
 
                     //Detecting Referer.
-                    var refer = WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString();
+                    var refer = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString() : "";
                     var headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
                     string sesion_w = this.SessionToString();
                     if (origin_url.IndexOf("?") > 0)
@@ -1299,7 +1303,7 @@ namespace ServicioWeb
             {
                 StringBuilder message = new StringBuilder();
                 message.Append("APP -: " + e.Message);
-                return "{Error\":\"" + message.ToString() + "\"}";
+                return "{\"Error\":\"" + message.ToString() + "\"}";
             }
         }
 
@@ -1338,7 +1342,7 @@ namespace ServicioWeb
                 }
 
                 body = OperationContext.Current.RequestContext.RequestMessage.ToString();
-                body = body.Replace("\"", "\\\"");
+                body = HttpUtility.JavaScriptStringEncode(body);
 
                 headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
 
@@ -1360,12 +1364,12 @@ namespace ServicioWeb
                 cuerpo += "{";
                 cuerpo += "\"request\": {";
                 cuerpo += "\"parameters\": {";
-                cuerpo = cuerpo + "\"command\": \"" + comando + "\",";
+                cuerpo = cuerpo + "\"command\": \"" + HttpUtility.JavaScriptStringEncode(comando) + "\",";
                 cuerpo = cuerpo + "\"application\": \"" + application + "\",";
                 cuerpo = cuerpo + "\"version\": " + version + ",";
                 cuerpo = cuerpo + "\"custom\": \"" + body + "\",";
-                cuerpo = cuerpo + "\"guid\": \"" + guid + "\",";
-                cuerpo = cuerpo + "\"url\": \"" + url_to_validate + "\"";
+                cuerpo = cuerpo + "\"guid\": \"" + HttpUtility.JavaScriptStringEncode(guid) + "\",";
+                cuerpo = cuerpo + "\"url\": \"" + HttpUtility.JavaScriptStringEncode(url_to_validate) + "\"";
                 cuerpo += "}";
                 cuerpo += "}";
                 cuerpo += "}";
@@ -1408,9 +1412,9 @@ namespace ServicioWeb
         private void SaveFile(string filePath, byte[] fileContents)
         {
 
-            //Previene retorno de Script PHP
-            String extension = Path.GetExtension(filePath).ToLower();
-            if (".php".CompareTo(extension) != 0 && ".js".CompareTo(extension) != 0)
+            //Previene guardar scripts que el servidor ejecute
+            String extension = Path.GetExtension(filePath.TrimEnd('.', ' ')).ToLower();
+            if (Array.IndexOf(Ejecutables, extension) < 0)
             {
                 FileStream outStream = null;
 
@@ -1431,11 +1435,10 @@ namespace ServicioWeb
         {
             var headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
             String[] Postheaders = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString().Split('/') : "".Split('/');
-            WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Credentials", "true");
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Cache-Control", "no-cache");
             if (Postheaders.Length >= 3)
             {
-                WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "http://" + Postheaders[2]);
+                WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", Postheaders[0] + "//" + Postheaders[2]);
             }
             else
             {
@@ -1671,7 +1674,7 @@ namespace ServicioWeb
                         {
                             if (!string.IsNullOrEmpty(this.Params))
                                 this.Params = this.Params + ",";
-                            this.Params = this.Params + '"' + string.Format("{0}", clave) + '"' + ":" + '"' + string.Format("{0}", m2.Value.Trim()) + '"';
+                            this.Params = this.Params + '"' + HttpUtility.JavaScriptStringEncode(clave) + '"' + ":" + '"' + HttpUtility.JavaScriptStringEncode(m2.Value.Trim()) + '"';
                         }
                     }
                 }

@@ -70,8 +70,8 @@ namespace ServicioWeb.Tests
         }
 
         // The answer with its paths' separators, JSON-escaped or not, as '/'.
-        private String Subir(String ruta, String formulario, String referer = null) {
-            HttpResponseMessage r = Enviar("POST", ruta, formulario, referer, null, "multipart/form-data; boundary=" + Limite);
+        private String Subir(String ruta, String formulario) {
+            HttpResponseMessage r = Enviar("POST", ruta, formulario, null, null, "multipart/form-data; boundary=" + Limite);
             return r.Content.ReadAsStringAsync().Result.Replace("\\\\", "/").Replace('\\', '/');
         }
 
@@ -81,7 +81,9 @@ namespace ServicioWeb.Tests
 
         [Fact]
         public void GetComandoHandsOnCommandAndQuery() {
-            Assert.Equal("listado||a=1&b=dos", Texto("GET", "listado?a=1&b=dos"));
+            HttpResponseMessage r = Enviar("GET", "listado?a=1&b=dos");
+            Assert.Equal("listado||a=1&b=dos", r.Content.ReadAsStringAsync().Result);
+            Assert.Equal("*", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
         }
 
         [Fact]
@@ -97,7 +99,9 @@ namespace ServicioWeb.Tests
 
         [Fact]
         public void PostComandoDecodesTheForm() {
-            Assert.Equal("soap|" + Sesion() + "|<x>1</x>", Texto("POST", "PostComando", "%3Cx%3E1%3C%2Fx%3E"));
+            HttpResponseMessage r = Enviar("POST", "PostComando", "%3Cx%3E1%3C%2Fx%3E");
+            Assert.Equal("soap|" + Sesion() + "|<x>1</x>", r.Content.ReadAsStringAsync().Result);
+            Assert.Equal("*", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
         }
 
         [Fact]
@@ -148,17 +152,25 @@ namespace ServicioWeb.Tests
             String r = Subir("upload", Formulario(new[] { "f.txt" }, "que", "uno", "token", "abc"));
             Assert.Equal("uploadfichero|" + Sesion() + "|archivo=" + Servidor.Temporal + "/f.txt|&que=uno&token=abc", r);
             Assert.False(File.Exists(Servidor.Temporal + "/f.txt"));
+            // With the log on, tracing leaves the temporary folder where it is.
+            String ini = Path.Combine(Servidor.Dir, "servicioweb.ini");
+            File.WriteAllText(ini, "LOG.ACTIVA=true\n");
+            try {
+                Assert.Equal(r, Subir("upload", Formulario(new[] { "f.txt" }, "que", "uno", "token", "abc")));
+            } finally {
+                File.Delete(ini);
+            }
         }
 
         [Fact]
         public void UploadfileJoinsTheQueryToTheSession() {
-            String r = Subir("uploadfile?s=1", Formulario(new[] { "f.txt" }, "token", "abc"), "http://front.example/page");
+            String r = Subir("uploadfile?s=1", Formulario(new[] { "f.txt" }, "token", "abc"));
             Assert.Equal("uploadfile|" + Sesion() + "&s=1|archivo=" + Servidor.Temporal + "/f.txt|&token=abc", r);
         }
 
         [Fact]
         public void AppUploadfileSendsJson() {
-            String r = Subir("appUploadfile?s=1", Formulario(new[] { "f.txt" }, "token", "abc"), "http://front.example/page");
+            String r = Subir("appUploadfile?s=1", Formulario(new[] { "f.txt" }, "token", "abc"));
             String fichero = Servidor.Temporal + "/Temporal/upload/f.txt";
             Assert.Equal("app|" + Sesion() + "&s=1|{\"Request\":{ \"Parameters\":{\"command\":\"uploadfile\",\"archivo\":[\"" + fichero + "\"],\"token\":\"abc\"}}}", r);
             Assert.False(File.Exists(fichero));
@@ -166,8 +178,9 @@ namespace ServicioWeb.Tests
 
         [Fact]
         public void OptionsAllowsTheRefererHost() {
-            HttpResponseMessage r = Enviar("OPTIONS", "json", null, "http://front.example/page");
-            Assert.Equal("http://front.example", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            HttpResponseMessage r = Enviar("OPTIONS", "json", null, "https://front.example/page");
+            Assert.Equal("https://front.example", r.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.False(r.Headers.Contains("Access-Control-Allow-Credentials"));
             Assert.Equal("GET, POST, OPTIONS", r.Headers.GetValues("Access-Control-Allow-Methods").Single());
             Assert.Equal("*", r.Headers.GetValues("Access-Control-Allow-Headers").Single());
             Assert.Equal("1728000", r.Headers.GetValues("Access-Control-Max-Age").Single());
@@ -189,31 +202,31 @@ namespace ServicioWeb.Tests
             Assert.False(todos.Headers.Contains("Access-Control-Allow-Credentials"));
             HttpResponseMessage uno = Enviar("POST", "app", "x", null, "http://front.example");
             Assert.Equal("http://front.example", uno.Headers.GetValues("Access-Control-Allow-Origin").Single());
-            Assert.Equal("true", uno.Headers.GetValues("Access-Control-Allow-Credentials").Single());
+            Assert.False(uno.Headers.Contains("Access-Control-Allow-Credentials"));
             HttpResponseMessage cabecera = Enviar("POST", "app", "<head>Access-Control-Allow-Origin: origin</head><body>x</body>", null, "http://front.example");
             Assert.Equal("http://front.example", cabecera.Headers.GetValues("Access-Control-Allow-Origin").Single());
         }
 
         [Fact]
         public void MultipartParsersTakeFilesAndFields() {
-            byte[] formulario = Encoding.UTF8.GetBytes(Formulario(new[] { "a.txt", "b.txt" }, "que", "uno", "token", "abc"));
+            byte[] formulario = Encoding.UTF8.GetBytes(Formulario(new[] { "a.txt", "b.txt" }, "que", "uno", "token", "a\"b\\c"));
             ServicioWeb.MultipartParser plano = new ServicioWeb.MultipartParser(new MemoryStream(formulario), new String[0]);
             Assert.True(plano.Success);
             Assert.Equal(new[] { "a.txt", "b.txt" }, plano.Files.Select(f => f.FileName));
             Assert.Equal("contenido de b.txt", Encoding.UTF8.GetString(plano.Files[1].FileContents));
-            Assert.Equal("que=uno&token=abc", plano.Params);
+            Assert.Equal("que=uno&token=a\"b\\c", plano.Params);
             ServicioWeb.JsonMultipartParser json = new ServicioWeb.JsonMultipartParser(new MemoryStream(formulario), new String[0]);
             Assert.Equal(new[] { "a.txt", "b.txt" }, json.Files.Select(f => f.FileName));
-            Assert.Equal("\"que\":\"uno\",\"token\":\"abc\"", json.Params);
+            Assert.Equal("\"que\":\"uno\",\"token\":\"a\\\"b\\\\c\"", json.Params);
             byte[] sinSalto = Encoding.UTF8.GetBytes("--" + Limite);
             Assert.False(new ServicioWeb.MultipartParser(new MemoryStream(sinSalto), new String[0]).Success);
             Assert.False(new ServicioWeb.JsonMultipartParser(new MemoryStream(sinSalto), new String[0]).Success);
         }
 
         [Fact]
-        public void UploadWritesNoPhpOrJs() {
+        public void UploadWritesNoServerScripts() {
             // Links in the temporary folder show what SaveFile wrote after upload has deleted them.
-            String[] nombres = { "s.txt", "s.php", "s.js" };
+            String[] nombres = { "s.txt", "s.php", "s.js", "s.aspx", "s.aspx." };
             String destino = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(destino);
             Directory.CreateDirectory(Servidor.Temporal);
@@ -222,25 +235,28 @@ namespace ServicioWeb.Tests
                 Process.Start("ln", "-sf " + Path.Combine(destino, nombre) + " " + Servidor.Temporal + "/" + nombre).WaitForExit();
             }
             Subir("upload", Formulario(nombres));
-            Assert.Equal(new[] { "contenido de s.txt", "viejo", "viejo" }, nombres.Select(n => File.ReadAllText(Path.Combine(destino, n))));
+            Assert.Equal(new[] { "contenido de s.txt", "viejo", "viejo", "viejo", "viejo" }, nombres.Select(n => File.ReadAllText(Path.Combine(destino, n))));
             Directory.Delete(destino, true);
         }
 
+        // A field whose answer from psws.dll leaves its body open.
+        private const String Abierto = "<sesion>s</sesion><body>x";
+
         [Fact]
-        public void UploadfileWithoutRefererLogsUnlessTheIniTurnsTheLogOff() {
+        public void UploadfileErrorLogsUnlessTheIniTurnsTheLogOff() {
             String logs = Path.Combine(Servidor.Dir, "logs");
             String ini = Path.Combine(Servidor.Dir, "servicioweb.ini");
             if (Directory.Exists(logs))
                 Directory.Delete(logs, true);
             File.WriteAllText(ini, "LOG.ACTIVA=false\n");
             try {
-                Assert.Equal("", Subir("uploadfile", Formulario(new[] { "f.txt" })));
+                Assert.Equal("", Subir("uploadfile", Formulario(new[] { "f.txt" }, "token", Abierto)));
             } finally {
                 File.Delete(ini);
             }
             Assert.False(Directory.Exists(logs));
-            Assert.Equal("", Subir("uploadfile", Formulario(new[] { "f.txt" })));
-            Assert.Contains("C# - Error-> UPLOAD: ", File.ReadAllText(Directory.GetFiles(logs).Single()));
+            Assert.Equal("", Subir("uploadfile", Formulario(new[] { "f.txt" }, "token", Abierto)));
+            Assert.Contains("C# - Error-> UPLOAD: El tag del cuerpo no está cerrado", File.ReadAllText(Directory.GetFiles(logs).Single()));
         }
 
         [Fact]
