@@ -181,7 +181,7 @@ namespace ServicioWeb
         }
 
         private Delegate LoadFunction<T>(IntPtr functionAddress) {
-            return (Delegate)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(functionAddress, typeof(T));
+            return System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(functionAddress, typeof(T));
         }
 
         private void loadCppBinary() {
@@ -496,7 +496,7 @@ namespace ServicioWeb
         }
 
         public string PSWebService(RequestParams rp, out string sesion_out) {
-            IntPtr unmanagedPointer = (IntPtr) this.fSolve.Invoke(rp.sessionIn, rp.head_params, rp.body_params, rp.dirtmp, rp.class_path, rp.comando);
+            IntPtr unmanagedPointer = this.fSolve.Invoke(rp.sessionIn, rp.head_params, rp.body_params, rp.dirtmp, rp.class_path, rp.comando);
             String text_final = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(unmanagedPointer);
             System.Runtime.InteropServices.Marshal.FreeBSTR(unmanagedPointer);
 
@@ -506,7 +506,7 @@ namespace ServicioWeb
         }
 
         public string InfoWebService(RequestParams rp) {
-            IntPtr unmanagedPointer = (IntPtr)this.fInfo.Invoke(rp.class_path, rp.info_application, rp.body_params);
+            IntPtr unmanagedPointer = this.fInfo.Invoke(rp.class_path, rp.info_application, rp.body_params);
             String text_final = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(unmanagedPointer);
             System.Runtime.InteropServices.Marshal.FreeBSTR(unmanagedPointer);
 
