@@ -551,7 +551,6 @@ namespace ServicioWeb
         public Stream GetComando(String cmd)
         {
             string Param = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.Query.TrimStart('?');
-            string origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString;
 
             if (cmd == "pspago")
             {
@@ -626,7 +625,7 @@ namespace ServicioWeb
 
         public Stream xjs(Stream Param)
         {
-            String body, origin_url;
+            String body;
             try
             {
                 MessageProperties prop = OperationContext.Current.IncomingMessageProperties;
@@ -648,7 +647,6 @@ namespace ServicioWeb
             reader.Dispose();
             Param.Dispose();
 
-            origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString;
 
             try
             {
@@ -735,7 +733,7 @@ namespace ServicioWeb
 
         public Stream pspago(String Param)
         {
-            String body, origin_url;
+            String body;
             try
             {
                 MessageProperties prop = OperationContext.Current.IncomingMessageProperties;
@@ -754,7 +752,6 @@ namespace ServicioWeb
             body = Param;
             body = HttpUtility.UrlDecode(body);
 
-            origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString;
             try
             {
                 WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
@@ -782,7 +779,7 @@ namespace ServicioWeb
         public string App_lvl01(Stream Param)
         {
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Headers", "*");
-            String body, headers, origin_url, refer, origin;
+            String body, headers, origin_url, origin;
             try
             {
                 MessageProperties prop = OperationContext.Current.IncomingMessageProperties;
@@ -805,7 +802,6 @@ namespace ServicioWeb
             headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
 
             origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri != null ? WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString : "";
-            refer = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString() : "";
             origin = WebOperationContext.Current.IncomingRequest.Headers["Origin"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Origin"].ToString() : "";
             reader.Dispose();
             Param.Dispose();
@@ -877,11 +873,8 @@ namespace ServicioWeb
             StreamReader reader = new StreamReader(Param);
             body = reader.ReadToEnd();
             body = HttpUtility.UrlDecode(body);
-            String headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
 
             String origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri != null ? WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString : "";
-            var refer = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString() : "";
-            var origin = WebOperationContext.Current.IncomingRequest.Headers["Origin"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Origin"].ToString() : "";
             reader.Dispose();
             Param.Dispose();
 
@@ -925,7 +918,6 @@ namespace ServicioWeb
 
             try
             {
-                MessageProperties prop = OperationContext.Current.IncomingMessageProperties;
                 String origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri != null ? WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString : "";
                 int sql_star = origin_url.IndexOf('?');
                 String command = "";
@@ -949,8 +941,7 @@ namespace ServicioWeb
                 RqPrms.info_application = application;
                 RqPrms.origin_url = origin;
 
-                string response = this.InfoWebService(RqPrms);
-                return response;
+                return this.InfoWebService(RqPrms);
             }
             catch (Exception e)
             {
@@ -980,8 +971,6 @@ namespace ServicioWeb
 
             try
             {
-                MessageProperties prop = OperationContext.Current.IncomingMessageProperties;
-                String origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri != null ? WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString : "";
                 String application = "MENFISNET";
 
                 var origin = WebOperationContext.Current.IncomingRequest.Headers["Origin"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Origin"].ToString() : "";
@@ -995,8 +984,7 @@ namespace ServicioWeb
                 RqPrms.info_application = application;
                 RqPrms.origin_url = origin;
 
-                string response = this.InfoWebService(RqPrms);
-                return response;
+                return this.InfoWebService(RqPrms);
             }
             catch (Exception e)
             {
@@ -1023,7 +1011,7 @@ namespace ServicioWeb
 
         public Stream submit(Stream Param)
         {
-            String body, headers, origin_url;
+            String body;
             try
             {
                 MessageProperties prop = OperationContext.Current.IncomingMessageProperties;
@@ -1045,7 +1033,6 @@ namespace ServicioWeb
             reader.Dispose();
             Param.Dispose();
 
-            origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString;
 
             try
             {
@@ -1115,7 +1102,6 @@ namespace ServicioWeb
                     WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
                     WebOperationContext.Current.OutgoingResponse.ContentType = "text/html; charset=UTF-8";
 
-                    string origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString;
                     string command = "uploadfichero";
                     string sessionOut;
                     resultado = SigridWebdll("*", command, argum, this.SessionToString(), out sessionOut);
@@ -1187,8 +1173,6 @@ namespace ServicioWeb
                     WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
                     WebOperationContext.Current.OutgoingResponse.ContentType = "text/html; charset=UTF-8";
 
-                    //Detecting Referer.
-                    var refer = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString() : "";
                     var headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
                     string sesion_w = this.SessionToString();
                     if (origin_url.IndexOf("?") > 0)
@@ -1269,8 +1253,6 @@ namespace ServicioWeb
                     // Formateado para ser parseable desde C++
                     String argum = "{\"Request\":{ \"Parameters\":{\"command\":\"uploadfile\",\"archivo\":" + archs + "," + parser.Params + "}}}";
 
-                    //Detecting Referer.
-                    var refer = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString() : "";
                     var headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
                     string sesion_w = this.SessionToString();
                     if (origin_url.IndexOf("?") > 0)
@@ -1278,10 +1260,9 @@ namespace ServicioWeb
                         sesion_w = sesion_w + "&" + origin_url.Substring(origin_url.IndexOf("?") + 1);
                     }
 
-                    string body = argum;
                     string command = "app";
                     string sessionOut;
-                    resultado = SigridWebdll(origin, command, body, sesion_w, headers, true, out sessionOut);
+                    resultado = SigridWebdll(origin, command, argum, sesion_w, headers, true, out sessionOut);
                     for (int i = 0; i < parser.Files.Count; i++)
                     {
                         System.IO.File.Delete(Path.Combine(path, Path.GetFileName(parser.Files[i].FileName)));
@@ -1347,14 +1328,12 @@ namespace ServicioWeb
                 headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
 
                 origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri != null ? WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString : "";
-                var refer = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString() : "";
                 var origin = WebOperationContext.Current.IncomingRequest.Headers["Origin"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Origin"].ToString() : "";
 
 
                 String sessionOut;             
                 string application = "VIDNOTIFICATION";
                 string version = "10";
-                string url_to_validate = origin_url;
 
                 headers = headers + "Application: " + application + "\r\n";
                 headers = headers + "Command: " + comando + "\r\n";
@@ -1369,7 +1348,7 @@ namespace ServicioWeb
                 cuerpo = cuerpo + "\"version\": " + version + ",";
                 cuerpo = cuerpo + "\"custom\": \"" + body + "\",";
                 cuerpo = cuerpo + "\"guid\": \"" + HttpUtility.JavaScriptStringEncode(guid) + "\",";
-                cuerpo = cuerpo + "\"url\": \"" + HttpUtility.JavaScriptStringEncode(url_to_validate) + "\"";
+                cuerpo = cuerpo + "\"url\": \"" + HttpUtility.JavaScriptStringEncode(origin_url) + "\"";
                 cuerpo += "}";
                 cuerpo += "}";
                 cuerpo += "}";
@@ -1416,14 +1395,11 @@ namespace ServicioWeb
             String extension = Path.GetExtension(filePath.TrimEnd('.', ' ')).ToLower();
             if (Array.IndexOf(Ejecutables, extension) < 0)
             {
-                FileStream outStream = null;
-
-                using (outStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (FileStream outStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    Byte[] parameters = fileContents;
-                    if (parameters.Length < (1024 * 1024 * 100))
+                    if (fileContents.Length < (1024 * 1024 * 100))
                     {
-                        outStream.Write(parameters, 0, parameters.Length);
+                        outStream.Write(fileContents, 0, fileContents.Length);
                         outStream.Close();
                     }
                 }
@@ -1433,7 +1409,6 @@ namespace ServicioWeb
 
         public void Options()
         {
-            var headers = WebOperationContext.Current.IncomingRequest.Headers.ToString();
             String[] Postheaders = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString().Split('/') : "".Split('/');
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Cache-Control", "no-cache");
             if (Postheaders.Length >= 3)
