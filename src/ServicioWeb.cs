@@ -61,7 +61,7 @@ namespace ServicioWeb
         private const bool hostNameSinPuerto = false;
 
         /// <summary>
-        /// The contructor.
+        /// The constructor.
         /// </summary>
         public ServicioWeb() {
             context = HttpContext.Current;
@@ -919,12 +919,10 @@ namespace ServicioWeb
             try
             {
                 String origin_url = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri != null ? WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri.OriginalString : "";
-                int sql_star = origin_url.IndexOf('?');
-                String command = "";
-                if (sql_star > 0)
-                    command = origin_url.Substring(sql_star + 1);
-
-                String application = command;
+                int iQuery = origin_url.IndexOf('?');
+                String application = "";
+                if (iQuery > 0)
+                    application = origin_url.Substring(iQuery + 1);
 
                 StreamReader reader = new StreamReader(Param);
                 string body = reader.ReadToEnd();
@@ -1083,9 +1081,9 @@ namespace ServicioWeb
             this.Variables();
             try
             {
-                string[] arrg = new string[14] { "que", "regide", "url", "res", "tex", "fec", "tippla", "catide", "token", "bdconex", "gratipide", "ret", "modo", "cod" };
+                string[] claves = new string[14] { "que", "regide", "url", "res", "tex", "fec", "tippla", "catide", "token", "bdconex", "gratipide", "ret", "modo", "cod" };
                 string resultado = "";
-                MultipartParser parser = new MultipartParser(stream, arrg);
+                MultipartParser parser = new MultipartParser(stream, claves);
                 if (parser.Success)
                 {
                     // Save the file.
@@ -1154,9 +1152,9 @@ namespace ServicioWeb
 
             try
             {
-                string[] arrg = new string[5] { "command", "description", "token", "bdconex", "typeId" };
+                string[] claves = new string[5] { "command", "description", "token", "bdconex", "typeId" };
                 string resultado = "";
-                MultipartParser parser = new MultipartParser(stream, arrg);
+                MultipartParser parser = new MultipartParser(stream, claves);
                 if (parser.Success)
                 {
                     // Save the file.
@@ -1231,9 +1229,9 @@ namespace ServicioWeb
 
             try
             {
-                string[] arrg = new string[7] { "command", "description", "token", "conceptoId", "version", "application", "typeId" };
+                string[] claves = new string[7] { "command", "description", "token", "conceptoId", "version", "application", "typeId" };
                 string resultado = "";
-                JsonMultipartParser parser = new JsonMultipartParser(stream, arrg);
+                JsonMultipartParser parser = new JsonMultipartParser(stream, claves);
                 if (parser.Success)
                 {
                     // Save the file.
@@ -1409,11 +1407,11 @@ namespace ServicioWeb
 
         public void Options()
         {
-            String[] Postheaders = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString().Split('/') : "".Split('/');
+            String[] partesReferer = WebOperationContext.Current.IncomingRequest.Headers["Referer"] != null ? WebOperationContext.Current.IncomingRequest.Headers["Referer"].ToString().Split('/') : "".Split('/');
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Cache-Control", "no-cache");
-            if (Postheaders.Length >= 3)
+            if (partesReferer.Length >= 3)
             {
-                WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", Postheaders[0] + "//" + Postheaders[2]);
+                WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", partesReferer[0] + "//" + partesReferer[2]);
             }
             else
             {
@@ -1459,7 +1457,7 @@ namespace ServicioWeb
                 int params_ini = str_inicio.IndexOf("\r\n");
                 if (params_ini < 0)
                     return;
-                String clave = str_inicio.Substring(0, params_ini);
+                String limite = str_inicio.Substring(0, params_ini);
                 
                 // Look for Content-Type
                 Regex content_type = new Regex(@"(?<=Content\-Type:)(.*?)(?=\r\n\r\n)");
@@ -1476,7 +1474,7 @@ namespace ServicioWeb
                     // Get the start & end indexes of the file contents
                     int startIndex = tipo.Index + tipo.Length + "\r\n\r\n".Length;
 
-                    byte[] delimiter = encoding.GetBytes("\r\n" + clave);
+                    byte[] delimiter = encoding.GetBytes("\r\n" + limite);
                     int contentEndIndex = this.IndexOf(data, delimiter, startIndex);
                     int tam = contentEndIndex - startIndex;
                     byte[] fileData = new byte[tam];
@@ -1512,26 +1510,26 @@ namespace ServicioWeb
 
             }
 
-            private int IndexOf(byte[] searchWithin, byte[] serachFor, int startIndex)
+            private int IndexOf(byte[] searchWithin, byte[] searchFor, int startIndex)
             {
                 int index = 0;
-                int startPos = Array.IndexOf(searchWithin, serachFor[0], startIndex);
+                int startPos = Array.IndexOf(searchWithin, searchFor[0], startIndex);
 
                 if (startPos != -1)
                 {
                     while ((startPos + index) < searchWithin.Length)
                     {
-                        if (searchWithin[startPos + index] == serachFor[index])
+                        if (searchWithin[startPos + index] == searchFor[index])
                         {
                             index++;
-                            if (index == serachFor.Length)
+                            if (index == searchFor.Length)
                             {
                                 return startPos;
                             }
                         }
                         else
                         {
-                            startPos = Array.IndexOf<byte>(searchWithin, serachFor[0], startPos + index);
+                            startPos = Array.IndexOf<byte>(searchWithin, searchFor[0], startPos + index);
                             if (startPos == -1)
                             {
                                 return -1;
@@ -1603,7 +1601,7 @@ namespace ServicioWeb
                 int params_ini = str_inicio.IndexOf("\r\n");
                 if (params_ini < 0)
                     return;
-                String clave = str_inicio.Substring(0, params_ini);
+                String limite = str_inicio.Substring(0, params_ini);
 
                 // Look for Content-Type
                 Regex content_type = new Regex(@"(?<=Content\-Type:)(.*?)(?=\r\n\r\n)");
@@ -1620,7 +1618,7 @@ namespace ServicioWeb
                     // Get the start & end indexes of the file contents
                     int startIndex = tipo.Index + tipo.Length + "\r\n\r\n".Length;
 
-                    byte[] delimiter = encoding.GetBytes("\r\n" + clave);
+                    byte[] delimiter = encoding.GetBytes("\r\n" + limite);
                     int contentEndIndex = this.IndexOf(data, delimiter, startIndex);
                     int tam = contentEndIndex - startIndex;
                     byte[] fileData = new byte[tam];
@@ -1655,25 +1653,25 @@ namespace ServicioWeb
                 }
             }
 
-            private int IndexOf(byte[] searchWithin, byte[] serachFor, int startIndex)
+            private int IndexOf(byte[] searchWithin, byte[] searchFor, int startIndex)
             {
                 int index = 0;
-                int startPos = Array.IndexOf(searchWithin, serachFor[0], startIndex);
+                int startPos = Array.IndexOf(searchWithin, searchFor[0], startIndex);
                 if (startPos != -1)
                 {
                     while ((startPos + index) < searchWithin.Length)
                     {
-                        if (searchWithin[startPos + index] == serachFor[index])
+                        if (searchWithin[startPos + index] == searchFor[index])
                         {
                             index++;
-                            if (index == serachFor.Length)
+                            if (index == searchFor.Length)
                             {
                                 return startPos;
                             }
                         }
                         else
                         {
-                            startPos = Array.IndexOf<byte>(searchWithin, serachFor[0], startPos + index);
+                            startPos = Array.IndexOf<byte>(searchWithin, searchFor[0], startPos + index);
                             if (startPos == -1)
                             {
                                 return -1;
@@ -1717,10 +1715,10 @@ namespace ServicioWeb
             try {
                 long mem_usada = GC.GetTotalMemory(false);
                 GC.Collect();
-                long mem_liberada = GC.GetTotalMemory(false);
-                long mem_usada2 = mem_usada - mem_liberada;
-                if(mem_usada2 > 0)
-                    GC.RemoveMemoryPressure(mem_usada2);
+                long mem_restante = GC.GetTotalMemory(false);
+                long mem_liberada = mem_usada - mem_restante;
+                if(mem_liberada > 0)
+                    GC.RemoveMemoryPressure(mem_liberada);
             } catch (System.Exception) {
                 return true;
             }
