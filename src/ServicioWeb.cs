@@ -647,7 +647,6 @@ namespace ServicioWeb
             reader.Dispose();
             Param.Dispose();
 
-
             try
             {
                 WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
@@ -1030,7 +1029,6 @@ namespace ServicioWeb
             body = HttpUtility.UrlDecode(body);
             reader.Dispose();
             Param.Dispose();
-
 
             try
             {
